@@ -1,73 +1,174 @@
-using TormeRio.HttpServer;
-using System;
-using System.Threading;
-using System.Windows;
-using System.Windows.Media.Animation;
-
 namespace TormeRio
 {
-    /// <summary>
-    /// Interaction logic for App.xaml
-    /// </summary>
-    public partial class App : Application
-    {
-        Mutex mutex;
+	using System;
+	using System.Runtime.InteropServices;
+	using System.Text;
+	using System.Windows;
+	using System.Windows.Interop;
 
-        public App()
+	/// <summary>
+	/// MainWindow.xaml 的交互逻辑
+	/// </summary>
+	public partial class MainWindow : System.Windows.Window
+	{
+		
+		private HwndSource hWndMain = null;
+		const int INVALID_HANDLE_VALUE = -1;
+		const int FILE_MAP_WRITE = 2;
+		const int PAGE_READWRITE = 0x04;
+		/* 定义内存映射文件尺寸 */
+		const int iMemoryFileSize = 1024;
+		/* 定义内存映射文件名名称 */
+		const string sMemoryFileName = "tormerio_{DC88BE8E-89DC-4D23-B0F2-12F46BAE9F27}";
+		private bool bRegister = false;
+		/* 消息类型 */
+		enum CpoyDataType
+		{
+			WM_DEFAULT = 0,
+			WM_DownloadZip,
+		}
+
+		[StructLayout(LayoutKind.Sequential)]
+		public struct COPYDATASTRUCT
+		{
+			public IntPtr dwData;    // 定义要发送的数据
+			public int cbData;      // 定义发送数据大小
+			public IntPtr lpData;   // 发送数据指针
+		}
+
+		[DllImport("Kernel32.dll")]
+		static extern IntPtr CreateFileMapping(IntPtr hFile, uint lpAttributes, uint flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
+
+		[DllImport("Kernel32.dll")]
+		static extern IntPtr MapViewOfFile(IntPtr hFileMappingObject, uint dwDesiredAccess, uint dwFileOffsetHight, uint dwFileOffsetLow, uint dwNumberOfBytesToMap);
+
+		[DllImport("Kernel32.dll")]
+		static extern bool UnmapViewOfFile(IntPtr hFileMappingObject);
+
+		[System.Runtime.InteropServices.DllImport("kernel32.dll ")]
+		public static extern bool CloseHandle(IntPtr hProcess);
+		//设置权限
+		[System.Runtime.InteropServices.DllImport("User32.dll")]
+		public static extern bool ChangeWindowMessageFilter(uint message, int dwFlag);
+
+		[DllImport("user32.dll", SetLastError = true)]
+		private static extern int SetWindowLong(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
+
+		[DllImport("user32.dll")]
+		private static extern IntPtr GetWindowLong(IntPtr hWnd, int nIndex);
+
+
+		[StructLayout(LayoutKind.Sequential)]
+		public struct HandleMemoryWrite
+		{
+			[MarshalAs(UnmanagedType.I4)]
+			public int nhandle;
+		}
+
+		private IntPtr hFileMapping = IntPtr.Zero;
+		private uint uWM_COPYDATA = 0x004A;
+
+		public MainWindow()
+		{
+			this.InitializeComponent();
+			this.SourceInitialized += ( s, e ) => {
+				try
+				{
+					hWndMain = PresentationSource.FromVisual((System.Windows.Media.Visual)s) as HwndSource;
+					this.hWndMain.AddHook(WndProc);
+					if (hFileMapping != IntPtr.Zero)
+					{
+						return;
+					}
+					IntPtr hFile = new IntPtr(INVALID_HANDLE_VALUE);
+					hFileMapping = CreateFileMapping(hFile, 0, PAGE_READWRITE, 0, 2048, sMemoryFileName);
+					if (hFileMapping == IntPtr.Zero)
+					{
+						return;
+					}
+					IntPtr lpMemory = MapViewOfFile(hFileMapping, FILE_MAP_WRITE, 0, 0, 0);
+					if (lpMemory == IntPtr.Zero)
+					{
+						CloseHandle(hFileMapping);
+						hFileMapping = IntPtr.Zero;
+						return;
+					}
+
+					HandleMemoryWrite tmp = new HandleMemoryWrite
+					{
+						nhandle = this.hWndMain.Handle.ToInt32()
+					};
+					System.Runtime.InteropServices.Marshal.StructureToPtr(tmp, lpMemory, false);
+					UnmapViewOfFile(lpMemory);
+
+					long WindowStyles = (uint)GetWindowLong(hWndMain.Handle, -20).ToInt32();
+					WindowStyles |= 0x80;
+
+					SetWindowLong(hWndMain.Handle, -20, (IntPtr)WindowStyles);
+				}
+				catch ( System.Exception)
+				{
+				}
+			};
+		}
+
+		private IntPtr WndProc(IntPtr hwnd, int msg, System.IntPtr wParam, IntPtr lParam, ref bool handled)
+		{
+			try
+			{
+				if (!bRegister)
+				{
+					//需要管理员运行时才去设置权限。
+					ChangeWindowMessageFilter(uWM_COPYDATA, 1);
+					bRegister = true;
+				}
+				else
+				{
+					if (msg == uWM_COPYDATA && wParam.ToInt32() == (int)CpoyDataType.WM_DownloadZip)
+					{
+						DoDownloadZipRes(lParam);
+					}
+				}
+				
+			}
+			catch
+			{
+			}
+			return IntPtr.Zero;
+		}
+		
+
+        /// <summary>
+        /// 下载zip资源
+        /// </summary>
+        private void DoDownloadZipRes(IntPtr lParam)
         {
             try
             {
-                //添加入口启动事件监听器和入口退出事件监听器
-                this.Startup += new StartupEventHandler(App_Startup);
-                this.Exit += new ExitEventHandler(App_Exit);
-            }
-            catch (Exception)
-            {
-            }
-        }
-
-        //程序入口启动事件，在此处可以启动本地服务器,服务器开始监测端口
-        private void App_Startup(object sender, StartupEventArgs e)
-        {
-            try
-            {
-                //开启本地服务器,服务器进入运行状态
-                LocalWebServer.StartLocalWebServer();
-            }
-            catch (Exception)
-            {
-
-            }
-        }
-
-        //程序结束退出事件
-        private void App_Exit(object sender, ExitEventArgs e)
-        {
-            try
-            {
-                LocalWebServer.StopLocalWebServer();
-            }
-            catch (Exception)
-            {
-            }
-        }
-
-        // 派生OnStartup方法，处理passedArgs参数（包含通过命令行传进来的参数）
-        protected override void OnStartup(StartupEventArgs e)
-        {
-            try
-            {
-                bool bNewCreated = false;
-                mutex = new Mutex(true, "TormeRio{AB086927-8A6C-48B7-B845-E46F46C6CB21}", out bNewCreated);
-                if (!bNewCreated)
+                if (lParam == IntPtr.Zero)
                 {
-                    App.Current.Shutdown();
-                    Environment.Exit(0);
+                    return;
+                }
+
+                COPYDATASTRUCT tcopydata = (COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(COPYDATASTRUCT));
+                if (tcopydata.cbData <= 0)
+                {
+                    return;
+                }
+
+                byte[] byMessage = new byte[tcopydata.cbData];
+                Marshal.Copy(tcopydata.lpData, byMessage, 0, tcopydata.cbData);
+                string sMessage = Encoding.ASCII.GetString(byMessage);
+
+                if (sMessage.Length > 0)
+                {
+                    DownLoadHelper.Instance().DoDownLoadZipResource(sMessage);
                 }
             }
-            catch (Exception)
-            { }
-            base.OnStartup(e);
+            catch
+            {
+            }
         }
-    }
+
+	}
 }
