@@ -33,6 +33,7 @@ namespace TormeRio
             {
                 DoHandleWaitDownLoadList();
             });
+            thread.IsBackground = true;
             thread.Start();
         }
 
