@@ -84,14 +84,18 @@ namespace TormeRio
                     string sCfgFilePath = Path.Combine(Path.GetTempPath(), "zenterix_pc\\Service");
                     sCfgFilePath = Path.Combine(sCfgFilePath, sCfgFileName);
 
-                    if (!File.Exists(sCfgFilePath))
+                    //配置文件须在Service文件夹中
+                    if (Path.GetFileName(sCfgFileName) != sCfgFileName || !File.Exists(sCfgFilePath))
                     {
                         return;
                     }
 
                     //读取并解析配置文件
-                    Stream stream = new FileStream(sCfgFilePath, FileMode.Open, FileAccess.Read);
-                    byte[] ret = new BinaryReader(stream).ReadBytes((int)stream.Length);
+                    byte[] ret;
+                    using (Stream stream = new FileStream(sCfgFilePath, FileMode.Open, FileAccess.Read))
+                    {
+                        ret = new BinaryReader(stream).ReadBytes((int)stream.Length);
+                    }
                     string sCfg = Encoding.ASCII.GetString(ret);
                     JceInputStream inputStream = new JceInputStream(Convert.FromBase64String(sCfg));
                     ZipPackageDownloadInfo zipPackageDownloadInfo = new ZipPackageDownloadInfo();
@@ -164,20 +168,23 @@ namespace TormeRio
                 }
 
                 //创建链接并进行资源的拉取下载
-                HttpWebResponse webResponse = (HttpWebResponse)((HttpWebRequest)WebRequest.Create(sUrl)).GetResponse();
-                if (webResponse.ContentLength > 0L)
+                using (HttpWebResponse webResponse = (HttpWebResponse)((HttpWebRequest)WebRequest.Create(sUrl)).GetResponse())
                 {
-                    Stream stream = webResponse.GetResponseStream();
-                    Stream stream2 = new FileStream(sLocalPath, FileMode.Create);
-                    byte[] array = new byte[8192];
-                    int count2 = stream.Read(array, 0, array.Length);
-                    while (count2 > 0)
+                    //长度为-1表示分块传输,长度未知
+                    if (webResponse.ContentLength != 0L)
                     {
-                        stream2.Write(array, 0, count2);
-                        count2 = stream.Read(array, 0, array.Length);
+                        using (Stream stream = webResponse.GetResponseStream())
+                        using (Stream stream2 = new FileStream(sLocalPath, FileMode.Create))
+                        {
+                            byte[] array = new byte[8192];
+                            int count2 = stream.Read(array, 0, array.Length);
+                            while (count2 > 0)
+                            {
+                                stream2.Write(array, 0, count2);
+                                count2 = stream.Read(array, 0, array.Length);
+                            }
+                        }
                     }
-                    stream.Close();
-                    stream2.Close();
                 }
 
                 //下载的文件存在的情况下,判断下载下来的文件是否与预期的md5相同
@@ -232,9 +239,10 @@ namespace TormeRio
                 }
 
                 //解压到指定文件夹
-                SevenZip.SevenZipExtractor extractor = new SevenZip.SevenZipExtractor(sZipFilePath);
-                extractor.ExtractArchive(sExtractPath);
-                extractor.Dispose();
+                using (SevenZip.SevenZipExtractor extractor = new SevenZip.SevenZipExtractor(sZipFilePath))
+                {
+                    extractor.ExtractArchive(sExtractPath);
+                }
                 return true;
             }
             catch { }
@@ -253,10 +261,12 @@ namespace TormeRio
                 }
 
                 //判断MD5CSP是否能为空
-                FileStream oFileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
-                MD5CryptoServiceProvider oMD5 = new MD5CryptoServiceProvider();
-                byte[] b = oMD5.ComputeHash(oFileStream);
-                oFileStream.Close();
+                byte[] b;
+                using (FileStream oFileStream = new FileStream(FilePath, FileMode.Open, FileAccess.Read))
+                using (MD5CryptoServiceProvider oMD5 = new MD5CryptoServiceProvider())
+                {
+                    b = oMD5.ComputeHash(oFileStream);
+                }
                 if (b == null)
                 {
                     return "";

@@ -43,7 +43,11 @@ namespace TormeRio.Tests
                     HttpListenerContext context = listener.GetContext();
                     byte[] body = served.GetValueOrDefault(context.Request.Url.AbsolutePath.TrimStart('/'), new byte[0]);
                     context.Response.StatusCode = body.Length > 0 ? 200 : 404;
-                    context.Response.ContentLength64 = body.Length;
+                    context.Response.SendChunked = context.Request.Url.AbsolutePath.Contains("chunked");
+                    if (!context.Response.SendChunked)
+                    {
+                        context.Response.ContentLength64 = body.Length;
+                    }
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 }
@@ -79,13 +83,17 @@ namespace TormeRio.Tests
             };
         }
 
-        private void Request(params ZipDownloadItem[] items)
+        private static void WriteConfig(string path, params ZipDownloadItem[] items)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "zenterix_pc\\Service");
-            Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             JceOutputStream os = new JceOutputStream();
             new ZipPackageDownloadInfo { vDownloadList = items.ToList() }.WriteTo(os);
-            File.WriteAllText(Path.Combine(folder, cfgName), Convert.ToBase64String(os.ToByteArray()), Encoding.ASCII);
+            File.WriteAllText(path, Convert.ToBase64String(os.ToByteArray()), Encoding.ASCII);
+        }
+
+        private void Request(params ZipDownloadItem[] items)
+        {
+            WriteConfig(Path.Combine(Path.Combine(Path.GetTempPath(), "zenterix_pc\\Service"), cfgName), items);
             DownLoadHelper.Instance().DoDownLoadZipResource(cfgName);
         }
 
@@ -109,20 +117,23 @@ namespace TormeRio.Tests
         public void DownloadsChecksAndExtractsEachItem()
         {
             ZipDownloadItem first = Item("first.zip", "readme.txt", "first archive");
-            ZipDownloadItem second = Item("second.zip", "data/values.txt", "second archive");
+            ZipDownloadItem second = Item("second-chunked.zip", "data/values.txt", "second archive");
 
             Request(first, second);
 
             Assert.Equal("second archive", WaitForFile(Path.Combine(second.sExtractPath, "data", "values.txt")));
             Assert.Equal("first archive", WaitForFile(Path.Combine(first.sExtractPath, "readme.txt")));
             Assert.Equal(served["first.zip"], File.ReadAllBytes(first.sSavePath));
-            Assert.Equal(served["second.zip"], File.ReadAllBytes(second.sSavePath));
+            Assert.Equal(served["second-chunked.zip"], File.ReadAllBytes(second.sSavePath));
         }
 
         [Fact]
-        public void SkipsWrongMd5RelativeUrlAndMissingConfiguration()
+        public void SkipsWrongMd5RelativeUrlAndMissingOrOutsideConfiguration()
         {
             DownLoadHelper.Instance().DoDownLoadZipResource(Guid.NewGuid().ToString("N") + ".cfg");
+            ZipDownloadItem outside = Item("outside.zip", "d.txt", "outside");
+            WriteConfig(Path.Combine(root, cfgName), outside);
+            DownLoadHelper.Instance().DoDownLoadZipResource(Path.Combine(root, cfgName));
             ZipDownloadItem wrongMd5 = Item("wrong.zip", "a.txt", "wrong");
             wrongMd5.sFileMd5 = new string('0', 32);
             ZipDownloadItem relative = Item("relative.zip", "b.txt", "relative");
@@ -136,6 +147,7 @@ namespace TormeRio.Tests
             Assert.False(Directory.Exists(wrongMd5.sExtractPath));
             Assert.False(File.Exists(relative.sSavePath));
             Assert.False(Directory.Exists(relative.sExtractPath));
+            Assert.False(File.Exists(outside.sSavePath));
         }
     }
 }
