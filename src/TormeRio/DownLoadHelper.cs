@@ -173,15 +173,15 @@ namespace TormeRio
                     //长度为-1表示分块传输,长度未知
                     if (webResponse.ContentLength != 0L)
                     {
-                        using (Stream stream = webResponse.GetResponseStream())
-                        using (Stream stream2 = new FileStream(sLocalPath, FileMode.Create))
+                        using (Stream responseStream = webResponse.GetResponseStream())
+                        using (Stream fileStream = new FileStream(sLocalPath, FileMode.Create))
                         {
-                            byte[] array = new byte[8192];
-                            int count2 = stream.Read(array, 0, array.Length);
-                            while (count2 > 0)
+                            byte[] buffer = new byte[8192];
+                            int count = responseStream.Read(buffer, 0, buffer.Length);
+                            while (count > 0)
                             {
-                                stream2.Write(array, 0, count2);
-                                count2 = stream.Read(array, 0, array.Length);
+                                fileStream.Write(buffer, 0, count);
+                                count = responseStream.Read(buffer, 0, buffer.Length);
                             }
                         }
                     }
