@@ -22,7 +22,7 @@ namespace TormeRio
 		const string sMemoryFileName = "tormerio_{DC88BE8E-89DC-4D23-B0F2-12F46BAE9F27}";
 		private bool bRegister = false;
 		/* 消息类型 */
-		enum CpoyDataType
+		enum CopyDataType
 		{
 			WM_DEFAULT = 0,
 			WM_DownloadZip,
@@ -40,15 +40,15 @@ namespace TormeRio
 		static extern IntPtr CreateFileMapping(IntPtr hFile, uint lpAttributes, uint flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
 
 		[DllImport("Kernel32.dll")]
-		static extern IntPtr MapViewOfFile(IntPtr hFileMappingObject, uint dwDesiredAccess, uint dwFileOffsetHight, uint dwFileOffsetLow, uint dwNumberOfBytesToMap);
+		static extern IntPtr MapViewOfFile(IntPtr hFileMappingObject, uint dwDesiredAccess, uint dwFileOffsetHigh, uint dwFileOffsetLow, uint dwNumberOfBytesToMap);
 
 		[DllImport("Kernel32.dll")]
 		static extern bool UnmapViewOfFile(IntPtr hFileMappingObject);
 
-		[System.Runtime.InteropServices.DllImport("kernel32.dll ")]
-		public static extern bool CloseHandle(IntPtr hProcess);
+		[DllImport("Kernel32.dll")]
+		public static extern bool CloseHandle(IntPtr hObject);
 		//设置权限
-		[System.Runtime.InteropServices.DllImport("User32.dll")]
+		[DllImport("User32.dll")]
 		public static extern bool ChangeWindowMessageFilter(uint message, int dwFlag);
 
 		[DllImport("user32.dll", SetLastError = true)]
@@ -98,7 +98,7 @@ namespace TormeRio
 					{
 						nhandle = this.hWndMain.Handle.ToInt32()
 					};
-					System.Runtime.InteropServices.Marshal.StructureToPtr(tmp, lpMemory, false);
+					Marshal.StructureToPtr(tmp, lpMemory, false);
 					UnmapViewOfFile(lpMemory);
 
 					long WindowStyles = (uint)GetWindowLong(hWndMain.Handle, -20).ToInt32();
@@ -124,7 +124,7 @@ namespace TormeRio
 				}
 				else
 				{
-					if (msg == uWM_COPYDATA && wParam.ToInt32() == (int)CpoyDataType.WM_DownloadZip)
+					if (msg == uWM_COPYDATA && wParam.ToInt32() == (int)CopyDataType.WM_DownloadZip)
 					{
 						DoDownloadZipRes(lParam);
 					}
