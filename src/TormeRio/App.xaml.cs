@@ -2,7 +2,6 @@ using TormeRio.HttpServer;
 using System;
 using System.Threading;
 using System.Windows;
-using System.Windows.Media.Animation;
 
 namespace TormeRio
 {

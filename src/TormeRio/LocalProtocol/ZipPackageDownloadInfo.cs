@@ -1,7 +1,6 @@
 namespace TormeRio.LocalProtocol
 {
     using System.Collections.Generic;
-    using System.Runtime.CompilerServices;
     using Wup.Jce;
 
     /// <summary>
@@ -21,7 +20,7 @@ namespace TormeRio.LocalProtocol
 
         public override void WriteTo(JceOutputStream _os)
         {
-            _os.Write((object)this.vDownloadList, 0);
+            _os.Write(this.vDownloadList, 0);
         }
     }
 
